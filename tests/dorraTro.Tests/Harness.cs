@@ -136,6 +136,26 @@ namespace dorraTro.Tests
             return Store.Data.Deliveries.Single(item => item.Id == id);
         }
 
+        /// <summary>Runs frames until the handshake is accepted.</summary>
+        public void Ready()
+        {
+            Until(() => Plugin.Connection.IsReady);
+        }
+
+        /// <summary>A purchase for the store data, on the example's server.</summary>
+        public static JsonObject Purchase(string id, string player, string product, params string[] commands)
+        {
+            return new JsonObject
+            {
+                ["id"] = id,
+                ["orderId"] = "ord_" + id,
+                ["server"] = "washington",
+                ["player"] = player,
+                ["product"] = new JsonObject { ["id"] = "prd_" + id, ["name"] = product },
+                ["commands"] = new JsonArray(commands.Select(command => (JsonNode)command).ToArray())
+            };
+        }
+
         /// <summary>Joins the example's players and waits until their purchases are stashed.</summary>
         public void JoinAndStash(int stashed)
         {
