@@ -70,12 +70,12 @@ namespace dorraTro.Tests
         }
 
         [Fact]
-        public void RefusalWithTheErrorBody()
+        public async Task RefusalWithTheErrorBody()
         {
             using (var server = new Harness(load: false))
             using (var client = new ApiClient(server.ApiUrl, "adk_wrong", "test"))
             {
-                var error = Assert.ThrowsAsync<ApiException>(() => client.HandshakeAsync(CancellationToken.None)).Result;
+                var error = await Assert.ThrowsAsync<ApiException>(() => client.HandshakeAsync(CancellationToken.None));
                 Assert.Equal(401, error.Status);
                 Assert.Equal("unauthorized", error.Code);
                 Assert.Equal("The key is not a key of this store.", error.Message);
@@ -86,32 +86,32 @@ namespace dorraTro.Tests
         }
 
         [Fact]
-        public void RefusalWithOnlyAStatus()
+        public async Task RefusalWithOnlyAStatus()
         {
-            var error = Answer("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 7\r\n\r\n<html/>");
+            var error = await Answer("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 7\r\n\r\n<html/>");
             Assert.Equal("http_502", error.Code);
             Assert.Equal("HTTP 502 Bad Gateway", error.Message);
             Assert.True(error.IsTransient);
         }
 
         [Fact]
-        public void RetryAfterHeaderWinsOverTheDetails()
+        public async Task RetryAfterHeaderWinsOverTheDetails()
         {
             const string body = "{\"error\":{\"code\":\"rate_limited\",\"message\":\"slow down\",\"details\":{\"retryAfterSeconds\":30}}}";
-            Assert.Equal(7, Answer("HTTP/1.1 429 Too Many Requests\r\nRetry-After: 7\r\nContent-Length: " + body.Length + "\r\n\r\n" + body).RetryAfterSeconds);
-            Assert.Equal(30, Answer("HTTP/1.1 429 Too Many Requests\r\nContent-Length: " + body.Length + "\r\n\r\n" + body).RetryAfterSeconds);
+            Assert.Equal(7, (await Answer("HTTP/1.1 429 Too Many Requests\r\nRetry-After: 7\r\nContent-Length: " + body.Length + "\r\n\r\n" + body)).RetryAfterSeconds);
+            Assert.Equal(30, (await Answer("HTTP/1.1 429 Too Many Requests\r\nContent-Length: " + body.Length + "\r\n\r\n" + body)).RetryAfterSeconds);
         }
 
         [Fact]
-        public void UnreadableAnswerToASuccess()
+        public async Task UnreadableAnswerToASuccess()
         {
-            var error = Answer("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\n<html>");
+            var error = await Answer("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\n<html>");
             Assert.Equal(ApiException.BadResponse, error.Code);
             Assert.Equal(200, error.Status);
         }
 
         [Fact]
-        public void ServerThatCannotBeReached()
+        public async Task ServerThatCannotBeReached()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -119,7 +119,7 @@ namespace dorraTro.Tests
             listener.Stop();
             using (var client = new ApiClient("http://127.0.0.1:" + port, Harness.Key, "test"))
             {
-                var error = Assert.ThrowsAsync<ApiException>(() => client.HandshakeAsync(CancellationToken.None)).Result;
+                var error = await Assert.ThrowsAsync<ApiException>(() => client.HandshakeAsync(CancellationToken.None));
                 Assert.Equal(ApiException.NetworkError, error.Code);
                 Assert.Equal(0, error.Status);
                 Assert.True(error.IsTransient);
@@ -127,7 +127,7 @@ namespace dorraTro.Tests
         }
 
         /// <summary>What ApiClient makes of one raw HTTP answer to a handshake.</summary>
-        static ApiException Answer(string response)
+        static async Task<ApiException> Answer(string response)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -136,15 +136,19 @@ namespace dorraTro.Tests
                 using (var socket = listener.AcceptTcpClient())
                 {
                     var stream = socket.GetStream();
-                    stream.Read(new byte[4096], 0, 4096);
+                    var request = new StreamReader(stream, Encoding.ASCII);
+                    while (request.ReadLine().Length > 0)
+                    {
+                    }
+
                     byte[] bytes = Encoding.ASCII.GetBytes(response);
                     stream.Write(bytes, 0, bytes.Length);
                 }
             });
             using (var client = new ApiClient("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, Harness.Key, "test"))
             {
-                var error = Assert.ThrowsAsync<ApiException>(() => client.HandshakeAsync(CancellationToken.None)).Result;
-                serve.Wait();
+                var error = await Assert.ThrowsAsync<ApiException>(() => client.HandshakeAsync(CancellationToken.None));
+                await serve;
                 listener.Stop();
                 return error;
             }
