@@ -69,9 +69,9 @@ namespace StoreApi
             app.MapPost("/v1/plugin/deliveries/claim", (HttpContext context, ClaimBody body) =>
                 Handle(context, key => store.Claim(key, body)));
             app.MapPost("/v1/plugin/deliveries/{id}/complete", (HttpContext context, string id, SettleBody body) =>
-                Handle(context, key => store.Complete(key, id, body.ClaimToken)));
+                Handle(context, key => store.Complete(id, body.ClaimToken)));
             app.MapPost("/v1/plugin/deliveries/{id}/fail", (HttpContext context, string id, SettleBody body) =>
-                Handle(context, key => store.Fail(key, id, body)));
+                Handle(context, key => store.Fail(id, body)));
             app.MapPost("/v1/plugin/heartbeat", (HttpContext context, HeartbeatBody body) =>
                 Handle(context, key => store.Heartbeat(key, body)));
             app.MapFallback((HttpContext context) =>

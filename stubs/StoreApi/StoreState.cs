@@ -105,7 +105,7 @@ namespace StoreApi
             }
         }
 
-        public (object, string) Complete(KeyEntry key, string id, string claimToken)
+        public (object, string) Complete(string id, string claimToken)
         {
             return Settle(id, claimToken, "delivered", delivery =>
             {
@@ -118,7 +118,7 @@ namespace StoreApi
         /// With retry the delivery waits again, until its attempts reach the limit; without, it
         /// has failed for good.
         /// </summary>
-        public (object, string) Fail(KeyEntry key, string id, SettleBody body)
+        public (object, string) Fail(string id, SettleBody body)
         {
             return Settle(id, body.ClaimToken, "failed", delivery =>
             {
