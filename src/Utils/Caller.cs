@@ -3,7 +3,9 @@
  * of an online player by that id.
  */
 using System.Globalization;
+using System.Linq;
 using Rocket.Unturned.Player;
+using SDG.Unturned;
 using Steamworks;
 
 namespace dorraTro.Utils
@@ -40,6 +42,7 @@ namespace dorraTro.Utils
         {
             ulong id;
             return ulong.TryParse(playerId, NumberStyles.None, CultureInfo.InvariantCulture, out id)
+                && Provider.clients.Any(client => client.playerID.steamID.m_SteamID == id)
                 ? UnturnedPlayer.FromCSteamID(new CSteamID(id))
                 : null;
         }

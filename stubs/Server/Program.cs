@@ -107,10 +107,10 @@ namespace Server
 
                 if (words.Length > 1 && words[1].StartsWith("/") && words[0].All(char.IsDigit))
                 {
-                    UnturnedPlayer player = UnturnedPlayer.FromCSteamID(Id(words[0]));
-                    if (player == null || !R.Commands.Execute(player, string.Join(" ", words.Skip(1)).Substring(1)))
+                    bool online = Provider.clients.Any(item => item.playerID.steamID.m_SteamID == Id(words[0]).m_SteamID);
+                    if (!online || !R.Commands.Execute(UnturnedPlayer.FromCSteamID(Id(words[0])), string.Join(" ", words.Skip(1)).Substring(1)))
                     {
-                        Console.WriteLine(player == null ? words[0] + " is not online" : "there is no command " + words[1]);
+                        Console.WriteLine(!online ? words[0] + " is not online" : "there is no command " + words[1]);
                     }
                     return;
                 }

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the game host's Rocket.Unturned library, not the real one: an online player, chat
+ * Stand-in for the game host's Rocket.Unturned library, not the real one: a player, chat
  * to one player, which goes to standard output, and the events of players joining and leaving.
  */
 using System;
@@ -42,7 +42,7 @@ namespace Rocket.Unturned
 
 namespace Rocket.Unturned.Player
 {
-    /// <summary>A player who is on the server.</summary>
+    /// <summary>A player; his members need him on the server and throw a NullReferenceException when he is not.</summary>
     public sealed class UnturnedPlayer : IRocketPlayer
     {
         readonly SteamPlayer client;
@@ -72,11 +72,16 @@ namespace Rocket.Unturned.Player
             get { return CSteamID.m_SteamID.ToString(CultureInfo.InvariantCulture); }
         }
 
-        /// <summary>The online player with that id, or null.</summary>
+        /// <summary>The player with that id, online or not; null for Nil.</summary>
         public static UnturnedPlayer FromCSteamID(CSteamID id)
         {
-            SteamPlayer client = Provider.clients.FirstOrDefault(item => item.playerID.steamID.m_SteamID == id.m_SteamID);
-            return client == null ? null : new UnturnedPlayer(client);
+            return id.m_SteamID == 0 ? null : new UnturnedPlayer(Online(id));
+        }
+
+        /// <summary>The connected player with that id, or null.</summary>
+        internal static SteamPlayer Online(CSteamID id)
+        {
+            return Provider.clients.FirstOrDefault(item => item.playerID.steamID.m_SteamID == id.m_SteamID);
         }
     }
 }
@@ -88,8 +93,8 @@ namespace Rocket.Unturned.Chat
     {
         public static void Say(CSteamID id, string message, Color color, bool rich)
         {
-            UnturnedPlayer player = UnturnedPlayer.FromCSteamID(id);
-            Console.WriteLine("[chat to " + (player == null ? id.m_SteamID.ToString(CultureInfo.InvariantCulture) : player.CharacterName) + "] " + message);
+            SteamPlayer client = UnturnedPlayer.Online(id);
+            Console.WriteLine("[chat to " + (client == null ? id.m_SteamID.ToString(CultureInfo.InvariantCulture) : client.playerID.characterName) + "] " + message);
         }
     }
 }

@@ -32,13 +32,12 @@ namespace SDG.Unturned
         /// <summary>A player leaves: Rocket's event is raised while he is still online.</summary>
         public static void Disconnect(CSteamID id)
         {
-            UnturnedPlayer player = UnturnedPlayer.FromCSteamID(id);
-            if (player == null)
+            if (UnturnedPlayer.Online(id) == null)
             {
                 return;
             }
 
-            U.Events.Disconnected(player);
+            U.Events.Disconnected(UnturnedPlayer.FromCSteamID(id));
             clients.RemoveAll(client => client.playerID.steamID.m_SteamID == id.m_SteamID);
         }
     }

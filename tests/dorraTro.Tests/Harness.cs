@@ -32,6 +32,7 @@ namespace dorraTro.Tests
         public const string Key = "adk_live_9924774a1ae12b55_5da16d71ffcc1de50b1ed5e4536c69dd23439b3371ca65f9";
 
         readonly StringWriter output = new StringWriter();
+        readonly TextWriter synchronized;
         readonly TextWriter console = System.Console.Out;
         readonly WebApplication api;
 
@@ -41,7 +42,8 @@ namespace dorraTro.Tests
         /// </summary>
         public Harness(Action<JsonObject> store = null, string key = Key, string serverId = "washington", bool autoClaim = false, bool load = true)
         {
-            System.Console.SetOut(TextWriter.Synchronized(output));
+            synchronized = TextWriter.Synchronized(output);
+            System.Console.SetOut(synchronized);
             Provider.clients.Clear();
             Provider.hasCheats = false;
 
@@ -81,7 +83,13 @@ namespace dorraTro.Tests
 
         public string Output
         {
-            get { return output.ToString(); }
+            get
+            {
+                lock (synchronized)
+                {
+                    return output.ToString();
+                }
+            }
         }
 
         public void Load()

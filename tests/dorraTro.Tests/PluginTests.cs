@@ -144,11 +144,14 @@ namespace dorraTro.Tests
         {
             using (var server = new Harness(data => data["deliveries"] = new System.Text.Json.Nodes.JsonArray()))
             {
+                const string Offline = "76561198000000003";
                 server.Join(Alice, "Alice");
+                server.Console("dorratro.group " + Offline + " vip 1");
                 server.Console("dorratro.group " + Alice + " vip 1");
-                server.Plugin.Storage.Commit(data => data.Groups[0].ExpiresAt = DateTime.UtcNow.AddSeconds(-1));
+                server.Plugin.Storage.Commit(data => data.Groups.ForEach(grant => grant.ExpiresAt = DateTime.UtcNow.AddSeconds(-1)));
                 server.Until(() => server.Plugin.Storage.Data.Groups.Count == 0);
 
+                Assert.DoesNotContain(Offline, R.Permissions.GetGroup("vip").Members);
                 Assert.DoesNotContain(Alice, R.Permissions.GetGroup("vip").Members);
                 Assert.Contains("[chat to Alice] Your <color=#5FC8FF>VIP</color> privilege has expired.", server.Output);
             }
