@@ -262,7 +262,7 @@ namespace dorraTro.Services
                 return "the command is empty";
             string name = words[0];
 
-            if (string.Equals(name, GroupGrant, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name, GroupService.CommandName, StringComparison.OrdinalIgnoreCase))
                 return GroupService.ParseCommand(words.Skip(1).ToArray(), out string _, out string _, out long? _);
 
             // The command as Rocket runs it: when a plugin names the same command, that one is the one the server gives.
@@ -316,11 +316,6 @@ namespace dorraTro.Services
         };
 
         /// <summary>
-        /// The command that puts a player in a permission group.
-        /// </summary>
-        private const string GroupGrant = "dorratro.group";
-
-        /// <summary>
         /// Runs one command the way CommandProblem checked it. A text goes into failures for
         /// anything that did not run, and notices collects the group messages meant for the buyer.
         /// </summary>
@@ -333,7 +328,7 @@ namespace dorraTro.Services
                 return;
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (string.Equals(words[0], GroupGrant, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(words[0], GroupService.CommandName, StringComparison.OrdinalIgnoreCase))
             {
                 string player, group;
                 long? lengthDays;
