@@ -202,7 +202,7 @@ namespace dorraTro.Commands
             // NumberStyles.None rejects signs, spaces and separators, so "+2" and "1,000" fail. 0
             // and any number above the count are refused with the same message, which points back
             // to /store.
-            if (!int.TryParse(args[0], NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out number) || number < 1 || number > purchases.Count)
+            if (!int.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out number) || number < 1 || number > purchases.Count)
             {
                 caller.Error(plugin.Translate("claim_no_number", plugin.Style.Accent(args[0]), plugin.Style.Accent("/store")));
                 return;
